@@ -2,7 +2,7 @@ using System;
 using System.Runtime.InteropServices;
 using Microsoft.VisualC;
 
-public partial class NativeResource : IDisposable
+public partial class MediaEngine : IDisposable
 {
     public const string LibraryName = "D3DX9_42.dll";
     public const ushort DefaultBufferSize = 512;
@@ -89,7 +89,7 @@ public partial class NativeResource : IDisposable
     /// Every native pointer starts null and every flag starts cleared, with isIdle starting true,
     /// so a failed allocation leaves a known state.
     /// </summary>
-    public unsafe NativeResource()
+    public unsafe MediaEngine()
     {
         this.core = null;
         this.bufferOne = null;
@@ -206,7 +206,7 @@ public partial class NativeResource : IDisposable
     /// The target pointer is stored as given; the core is linked to the other instance only when
     /// that instance is not null.
     /// </summary>
-    public unsafe void AttachTo(void* target, NativeResource other)
+    public unsafe void AttachTo(void* target, MediaEngine other)
     {
         this.attachedTarget = (nw*) target;
         if (other != null)
