@@ -308,13 +308,13 @@ public class VideoPlayer : IDisposable {
 		return this.chronoReader.IsReady();
 	}
 	public IntPtr GetVideoHandle() {
-		return (this.chronoReader != null) ? this.chronoReader.GetVideoHandle() : IntPtr.Zero;
+		return (this.chronoReader != null) ? this.chronoReader.GetPrimaryHandle() : IntPtr.Zero;
 	}
 	public IntPtr GetOverlayHandle() {
-		return (this.chronoReader != null) ? this.chronoReader.GetOverlayHandle() : IntPtr.Zero;
+		return (this.chronoReader != null) ? this.chronoReader.GetSecondaryHandle() : IntPtr.Zero;
 	}
 	public IntPtr GetSurfaceHandle() {
-		return (this.chronoReader != null) ? this.chronoReader.GetSurfaceHandle() : IntPtr.Zero;
+		return (this.chronoReader != null) ? this.chronoReader.GetTertiaryHandle() : IntPtr.Zero;
 	}
 	public MediaEngine.MediaFormat GetMediaFormat() {
 		return this.chronoReader.GetMediaFormat();
@@ -662,9 +662,9 @@ public class VideoPlayer : IDisposable {
 		if (chronoReader != null) {
 			muted = mute;
 			if (mute) {
-				chronoReader.SetLevel(MUTELEVEL);
+				chronoReader.Level = (float)MUTELEVEL;
 			} else {
-				chronoReader.SetLevel(histLevel);
+				chronoReader.Level = (float)histLevel;
 			}
 		}
 	}
@@ -707,7 +707,7 @@ public class VideoPlayer : IDisposable {
 	}
 	public void SetPan(double value) {
 		histPan = value;
-		chronoReader.SetPan((float)value);
+		chronoReader.SetPanning((float)value);
 	}
 	public void SetGain(double value) {
 		histGain = value;
@@ -731,7 +731,7 @@ public class VideoPlayer : IDisposable {
 	}
 	public void SetLooped(bool value) {
 		histLooped = value;
-		chronoReader.SetLooped(value);
+		chronoReader.SetLooping(value);
 	}
 	public void SetRepeat(bool value) {
 		histRepeat = value;
@@ -748,7 +748,7 @@ public class VideoPlayer : IDisposable {
 	public void SetLevel(double value) {
 		if (chronoReader != null) {
 			histLevel = value;
-			chronoReader.SetLevel(value);
+			chronoReader.Level = (float)value;
 		}
 	}
 	public void SetTempo(double value) {
@@ -820,7 +820,7 @@ public class VideoPlayer : IDisposable {
 	/// becomes NoVideo.
 	/// </summary>
 	public unsafe ProbeResult Probe(string fileName) {
-		secondaryReader.Attach((void*)owner, chronoReader);
+		secondaryReader.AttachTo((void*)owner, chronoReader);
 		ProbeResult result = secondaryReader.Probe(chronoReader.GetGraph(), fileName);
 		if (result == ProbeResult.Ok && !secondaryReader.HasVideo()) {
 			return ProbeResult.NoVideo;
@@ -897,13 +897,13 @@ public class VideoPlayer : IDisposable {
 	/// through float before 1 - pitch, unlike SetPitch.
 	/// </summary>
 	private void ReapplyEffectSettings() {
-		chronoReader.SetPan((float)histPan);
+		chronoReader.SetPanning((float)histPan);
 		chronoReader.SetGain((float)histGain);
 		chronoReader.SetDepth((float)histDepth);
 		chronoReader.SetCutoff((float)histCutoff);
 		chronoReader.SetReverse(histReverse);
 		chronoReader.SetRate((float)histRate);
-		chronoReader.SetLooped(histLooped);
+		chronoReader.SetLooping(histLooped);
 		chronoReader.SetDryLevel((float)(1.0 - (float)histPitch));
 		chronoReader.SetWetLevel((float)histPitch);
 		chronoReader.SetRepeat(histRepeat);
