@@ -55,12 +55,20 @@ public class VideoPlayerTests
         VideoPlayer player = Opened(true);
         int state = -1;
         player.AddStateHandler(value => state = value);
+        player.IsDoneSeeking();
         Assert.Equal(PlayState.Active, player.GetPlayState());
         player.FlushQueues();
         Assert.Equal((int)PlayState.Active, state);
         player.Stop();
         Assert.Equal(PlayState.Inactive, player.GetPlayState());
         Assert.Equal((int)PlayState.Inactive, state);
+
+        int height = 0;
+        int width = 0;
+        player.Render(false);
+        player.SeekToTime(1.5, ref height, ref width);
+        player.Pause();
+        Assert.Equal(1.5, player.GetCurrentTime());
     }
 
     [Fact]
@@ -120,8 +128,10 @@ public class VideoPlayerTests
         player.SetLevel(0.5);
         player.SetMuted(true);
         Assert.Equal(-100f, engine.Level);
+        player.SetLevel(0.75);
+        Assert.Equal(-100f, engine.Level);
         player.SetMuted(false);
-        Assert.Equal(0.5f, engine.Level);
+        Assert.Equal(0.75f, engine.Level);
 
         player.SetEnabled(true);
         player.SetPosition(0.3);
@@ -146,6 +156,10 @@ public class VideoPlayerTests
         Assert.True(player.EnableEventCallback());
         player.FlushQueues();
         Assert.True(player.IsLooping());
+
+        Assert.True(player.EnableFrameCallback());
+        player.Dispose();
+        Assert.False(player.IsRecording());
     }
 
     [Fact]
@@ -179,6 +193,7 @@ public class VideoPlayerTests
         player.AddSecondaryFrameHandler((frame, milliseconds, surface) => frames++);
         Assert.Equal(ProbeResult.Ok, player.Probe(Clip));
         Assert.Equal(player.GetLength(), player.GetRemaining());
+        Assert.Equal(player.GetLength(), player.GetSecondaryLength());
         player.CompleteRead();
         Assert.Equal(1, frames);
         Assert.Equal(ProbeResult.NoVideo, player.Probe(Samples.Path("tone.wav")));

@@ -335,7 +335,7 @@ public class VideoPlayer : IDisposable {
 		return (chronoReader != null) ? 512.0 : 0.0;
 	}
 	public double GetSecondaryLength() {
-		return (secondaryReader != null) ? secondaryReader.GetRangeStart() : 0.0;
+		return (secondaryReader != null) ? secondaryReader.GetLength() : 0.0;
 	}
 	/// <summary>
 	/// Length of the secondary reader's play range, or 0 with no secondary reader.
@@ -405,7 +405,6 @@ public class VideoPlayer : IDisposable {
 		if (chronoReader != null) {
 			chronoReader.Halt();
 			chronoReader.FlushQueue();
-			chronoReader.Rewind();
 		}
 	}
 	[return: MarshalAs(UnmanagedType.U1)]
@@ -623,7 +622,7 @@ public class VideoPlayer : IDisposable {
 	}
 	[return: MarshalAs(UnmanagedType.U1)]
 	public bool IsDoneSeeking() {
-		return chronoReader.Halt();
+		return !chronoReader.IsBusy();
 	}
 	[return: MarshalAs(UnmanagedType.U1)]
 	public bool IsBusy() {
@@ -748,7 +747,7 @@ public class VideoPlayer : IDisposable {
 	public void SetLevel(double value) {
 		if (chronoReader != null) {
 			histLevel = value;
-			chronoReader.Level = (float)value;
+			chronoReader.Level = (float)(muted ? MUTELEVEL : value);
 		}
 	}
 	public void SetTempo(double value) {
@@ -911,6 +910,8 @@ public class VideoPlayer : IDisposable {
 	}
 
 	protected virtual void ReleaseResources(bool disposing) {
+		DisableFrameCallback();
+		DisableEventCallback();
 	}
 	public void Dispose() {
 		ReleaseResources(true);
