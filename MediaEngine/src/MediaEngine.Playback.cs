@@ -294,11 +294,11 @@ public partial class MediaEngine
     {
         return this.IsSeekable() && this.IsLoaded();
     }
-    private bool c()
+    private bool IsOpenAndLoaded()
     {
         return this.isOpen && this.IsLoaded();
     }
-    private bool b()
+    private bool IsPlaying()
     {
         return this.isPlaying;
     }
@@ -529,7 +529,7 @@ public partial class MediaEngine
     /// Frees the core, the buffers, the graph and the surfaces; the pointers are nulled, so a
     /// second call frees nothing.
     /// </summary>
-    private unsafe void e()
+    private unsafe void FreeNativeMemory()
     {
         Module1.c(this.core);
         Module1.c(this.bufferOne);

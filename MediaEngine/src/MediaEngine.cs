@@ -69,8 +69,7 @@ public partial class MediaEngine : IDisposable
         {
             // Reads a float directly at byte offset 100 of the native core, so the value depends
             // on the native layout staying fixed.
-            float result = *(float*)((byte*)this.core + 100);
-            return result;
+            return *(float*)((byte*)this.core + 100);
         }
         set
         {
@@ -115,8 +114,6 @@ public partial class MediaEngine : IDisposable
         this.isLocked = false;
         this.isMinimized = false;
         this.source = null;
-        dh* bufferTwoMemory = (dh*) null;
-        n8* bufferOneMemory = (n8*) null;
         // The core takes 312 bytes from Module1.b and is built in place; each buffer below takes 8
         // bytes the same way.
         iv* coreMemory = (iv*) Module1.b(312u);
@@ -145,13 +142,13 @@ public partial class MediaEngine : IDisposable
             // Module1.c and nothing leaks.
             if (!constructed)
             {
-                Module1.c((void*)coreMemory);
+                Module1.c(coreMemory);
             }
         }
         // The core is assigned before the buffers are allocated, so a failure in a buffer leaves
         // the core already held by this object.
         this.core = coreResult;
-        bufferOneMemory = (n8*) Module1.b(8u);
+        n8* bufferOneMemory = (n8*) Module1.b(8u);
         constructed = false;
         try
         {
@@ -170,11 +167,11 @@ public partial class MediaEngine : IDisposable
         {
             if (!constructed)
             {
-                Module1.c((void*)bufferOneMemory);
+                Module1.c(bufferOneMemory);
             }
         }
         this.bufferOne = bufferOneResult;
-        bufferTwoMemory = (dh*) Module1.b(8u);
+        dh* bufferTwoMemory = (dh*) Module1.b(8u);
         constructed = false;
         try
         {
@@ -193,14 +190,14 @@ public partial class MediaEngine : IDisposable
         {
             if (!constructed)
             {
-                Module1.c((void*)bufferTwoMemory);
+                Module1.c(bufferTwoMemory);
             }
         }
         this.bufferTwo = bufferTwoResult;
     }
     private void Release()
     {
-        this.e();
+        this.FreeNativeMemory();
     }
     /// <summary>
     /// The target pointer is stored as given; the core is linked to the other instance only when
@@ -219,60 +216,24 @@ public partial class MediaEngine : IDisposable
     [return: MarshalAs(UnmanagedType.U1)]
     public bool IsReady()
     {
-        int result;
-        if (this.c())
-        {
-            result = 1;
-        }
-        else
-        {
-            result = 0;
-        }
-        return result != 0;
+        return this.IsOpenAndLoaded();
     }
     [return: MarshalAs(UnmanagedType.U1)]
     public bool IsActive()
     {
-        int result;
-        if (this.b())
-        {
-            result = 1;
-        }
-        else
-        {
-            result = 0;
-        }
-        return result != 0;
+        return this.IsPlaying();
     }
     [return: MarshalAs(UnmanagedType.U1)]
     public unsafe bool HasBufferOne()
     {
-        int result;
         // A negative result from Module1.d counts as missing, and zero or above counts as present,
         // in the style of an HRESULT.
-        if (Module1.d(this.bufferOne) < 0)
-        {
-            result = 0;
-        }
-        else
-        {
-            result = 1;
-        }
-        return (byte)result != 0;
+        return Module1.d(this.bufferOne) >= 0;
     }
     [return: MarshalAs(UnmanagedType.U1)]
     public unsafe bool HasBufferTwo()
     {
-        int result;
-        if (Module1.d(this.bufferTwo) < 0)
-        {
-            result = 0;
-        }
-        else
-        {
-            result = 1;
-        }
-        return (byte)result != 0;
+        return Module1.d(this.bufferTwo) >= 0;
     }
     /// <summary>
     /// Returns the raw native pointer, which is IntPtr.Zero until a surface is set, and the same
@@ -296,7 +257,7 @@ public partial class MediaEngine : IDisposable
     /// </summary>
     public unsafe void SetEnabled([MarshalAs(UnmanagedType.U1)] bool value)
     {
-        Module1.a((mm*)((byte*)this.core + 40), (int)(value ? 1 : 0));
+        Module1.a((mm*)((byte*)this.core + 40), value ? 1 : 0);
     }
     public unsafe void SetCount(int value)
     {
@@ -323,8 +284,7 @@ public partial class MediaEngine : IDisposable
     {
         // Returns true when the value differs from the stored mode; it only compares and never
         // changes the mode.
-        bool b = this.mode != value;
-        return b;
+        return this.mode != value;
     }
     [return: MarshalAs(UnmanagedType.U1)]
     public bool IsLockedState()
@@ -404,22 +364,22 @@ public partial class MediaEngine : IDisposable
     {
         Module1.f((mm*)((byte*)this.core + 40), value ? 1 : 0);
     }
-    protected virtual void Dispose2([MarshalAs(UnmanagedType.U1)] bool disposing)
+    protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
     {
-        // Both branches call e, so native cleanup runs the same way on Dispose and in any other
-        // case.
+        // Both branches free the native memory, so native cleanup runs the same way on Dispose and
+        // in any other case.
         if (disposing)
         {
-            this.e();
+            this.FreeNativeMemory();
         }
         else
         {
-            this.e();
+            this.FreeNativeMemory();
         }
     }
     public void Dispose()
     {
-        this.Dispose2(true);
+        this.Dispose(true);
         // Suppresses finalization after the native side is released, so cleanup does not run
         // twice.
         GC.SuppressFinalize(this);
@@ -431,7 +391,7 @@ public partial class MediaEngine : IDisposable
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
     public delegate void NotifyCallback();
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
-    public delegate void FrameCallback(int p0, int p1, IntPtr p2);
+    public delegate void FrameCallback(int frame, int milliseconds, IntPtr surface);
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
     public delegate void BufferCallback(IntPtr p0, int p1, int p2);
     public enum ResultCode
