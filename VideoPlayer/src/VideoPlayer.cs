@@ -16,14 +16,14 @@ public class VideoPlayer : IDisposable {
 	MediaEngine secondaryReader;
 
 	// Unmanaged handle storage
-	GCHandle grabberGChandle;
-	GCHandle pbEventGChandle;
+	GCHandle frameCallbackHandle;
+	GCHandle eventCallbackHandle;
 	/// <summary>
 	/// Each flag is true only while its matching GCHandle is allocated, and guards against
 	/// allocating it twice or freeing it twice.
 	/// </summary>
-	bool assignedSaveBMP;
-	bool assignedPlaybackEvent;
+	bool frameCallbackAssigned;
+	bool eventCallbackAssigned;
 	IntPtr owner;
 	int outputWidth;
 	int outputHeight;
@@ -172,8 +172,8 @@ public class VideoPlayer : IDisposable {
 	}
 
 	public VideoPlayer() {
-		assignedSaveBMP = false;
-		assignedPlaybackEvent = false;
+		frameCallbackAssigned = false;
+		eventCallbackAssigned = false;
 		outputWidth = 0;
 		outputHeight = 0;
 		enabled = false;
@@ -245,63 +245,63 @@ public class VideoPlayer : IDisposable {
 	/// U1 marshals the bool as one byte for native callers instead of the default four-byte BOOL.
 	/// </summary>
 	[return: MarshalAs(UnmanagedType.U1)]
-	public bool GetPosition(ref int outmonitorWidth, ref int outmonitorHeight) {
+	public bool GetPosition(ref int outWidth, ref int outHeight) {
 		// Returns whether the media has an aspect ratio; the sizes are native when the file is
 		// open, otherwise the size given to SetOffset, and 0 by 0 when nothing is loaded.
-		bool chronoReaderActive = false;
+		bool hasAspectRatio = false;
 		if (this.chronoReader.IsLoaded()) {
-			chronoReaderActive = this.chronoReader.HasAspectRatio();
+			hasAspectRatio = this.chronoReader.HasAspectRatio();
 			if (this.chronoReader.IsOpen()) {
-				outmonitorWidth = (int)this.chronoReader.GetNativeWidth();
-				outmonitorHeight = (int)this.chronoReader.GetNativeHeight();
+				outWidth = (int)this.chronoReader.GetNativeWidth();
+				outHeight = (int)this.chronoReader.GetNativeHeight();
 			} else {
-				outmonitorWidth = this.outputWidth;
-				outmonitorHeight = this.outputHeight;
+				outWidth = this.outputWidth;
+				outHeight = this.outputHeight;
 			}
 		} else {
-			outmonitorWidth = 0;
-			outmonitorHeight = 0;
+			outWidth = 0;
+			outHeight = 0;
 		}
-		return chronoReaderActive;
+		return hasAspectRatio;
 	}
 	[return: MarshalAs(UnmanagedType.U1)]
 	public bool SeekToFrame(int frame, ref int scaledHeight, ref int scaledWidth) {
-		bool chronoReaderActive = false;
+		bool result = false;
 		if (this.chronoReader.IsLoaded()) {
-			chronoReaderActive = this.chronoReader.SeekToFrame(frame);
+			result = this.chronoReader.SeekToFrame(frame);
 			scaledHeight = this.chronoReader.GetScaledHeight();
 			scaledWidth = this.chronoReader.GetScaledWidth();
 		} else {
 			scaledHeight = 0;
 			scaledWidth = 0;
 		}
-		return chronoReaderActive;
+		return result;
 	}
 	[return: MarshalAs(UnmanagedType.U1)]
 	public bool SeekToTime(double time, ref int scaledHeight, ref int scaledWidth) {
-		bool chronoReaderActive = false;
+		bool result = false;
 		if (this.chronoReader.IsLoaded()) {
-			chronoReaderActive = this.chronoReader.SeekToTime(time);
+			result = this.chronoReader.SeekToTime(time);
 			scaledHeight = this.chronoReader.GetScaledHeight();
 			scaledWidth = this.chronoReader.GetScaledWidth();
 		} else {
 			scaledHeight = 0;
 			scaledWidth = 0;
 		}
-		return chronoReaderActive;
+		return result;
 	}
 	[return: MarshalAs(UnmanagedType.U1)]
-	public bool GetFrameInfo(ref int outmonitorWidth, ref int outmonitorHeight) {
-		bool chronoReaderActive = false;
+	public bool GetFrameInfo(ref int outWidth, ref int outHeight) {
+		bool result = false;
 		if (this.chronoReader.IsLoaded()) {
-			chronoReaderActive = this.chronoReader.GetFrameInfo();
-			outmonitorWidth = this.outputWidth;
-			outmonitorHeight = this.outputHeight;
+			result = this.chronoReader.GetFrameInfo();
+			outWidth = this.outputWidth;
+			outHeight = this.outputHeight;
 		} else {
-			outmonitorWidth = 0;
-			outmonitorHeight = 0;
+			outWidth = 0;
+			outHeight = 0;
 		}
-		return chronoReaderActive;
+		return result;
 	}
 	[return: MarshalAs(UnmanagedType.U1)]
 	public bool IsReady() {
@@ -474,11 +474,11 @@ public class VideoPlayer : IDisposable {
 	/// 65535 is returned when no engine exists.
 	/// </summary>
 	public StatusCode GetLastError() {
-		int code = 65535;
+		StatusCode code = StatusCode.Code65535;
 		if (chronoReader != null) {
-			code = chronoReader.GetLastError();
+			code = (StatusCode)chronoReader.GetLastError();
 		}
-		return (StatusCode)code;
+		return code;
 	}
 	/// <summary>
 	/// Fits the native aspect ratio inside the bounds. For example, 1920x1080 in 800x800 gives
@@ -512,12 +512,12 @@ public class VideoPlayer : IDisposable {
 	/// </summary>
 	[return: MarshalAs(UnmanagedType.U1)]
 	public bool EnableFrameCallback() {
-		if (assignedSaveBMP) {
+		if (frameCallbackAssigned) {
 			return false;
 		}
 		MediaEngine.FrameReadyCallback callback = new MediaEngine.FrameReadyCallback(ReapplyPlaybackSettings);
 		try {
-			grabberGChandle = GCHandle.Alloc(callback);
+			frameCallbackHandle = GCHandle.Alloc(callback);
 		} catch (Exception ex) {
 			Debug.WriteLine(ex.Message);
 			return false;
@@ -526,21 +526,21 @@ public class VideoPlayer : IDisposable {
 			Marshal.GetFunctionPointerForDelegate(callback);
 			chronoReader.SetFrameReadyCallback(callback);
 		} catch (Exception ex) {
-			grabberGChandle.Free();
+			frameCallbackHandle.Free();
 			Debug.WriteLine(ex.Message);
 			return false;
 		}
-		assignedSaveBMP = true;
+		frameCallbackAssigned = true;
 		return true;
 	}
 	[return: MarshalAs(UnmanagedType.U1)]
 	public bool EnableEventCallback() {
-		if (assignedPlaybackEvent) {
+		if (eventCallbackAssigned) {
 			return false;
 		}
 		MediaEngine.ProgressCallback callback = new MediaEngine.ProgressCallback(ReapplyEffectSettings);
 		try {
-			pbEventGChandle = GCHandle.Alloc(callback);
+			eventCallbackHandle = GCHandle.Alloc(callback);
 		} catch (Exception ex) {
 			Debug.WriteLine(ex.Message);
 			return false;
@@ -549,11 +549,11 @@ public class VideoPlayer : IDisposable {
 			Marshal.GetFunctionPointerForDelegate(callback);
 			chronoReader.SetProgressCallback(callback);
 		} catch (Exception ex) {
-			pbEventGChandle.Free();
+			eventCallbackHandle.Free();
 			Debug.WriteLine(ex.Message);
 			return false;
 		}
-		assignedPlaybackEvent = true;
+		eventCallbackAssigned = true;
 		return true;
 	}
 	/// <summary>
@@ -562,20 +562,20 @@ public class VideoPlayer : IDisposable {
 	/// </summary>
 	[return: MarshalAs(UnmanagedType.U1)]
 	public bool DisableFrameCallback() {
-		if (assignedSaveBMP) {
+		if (frameCallbackAssigned) {
 			chronoReader.SetFrameReadyCallback(null);
-			grabberGChandle.Free();
-			assignedSaveBMP = false;
+			frameCallbackHandle.Free();
+			frameCallbackAssigned = false;
 			return true;
 		}
 		return false;
 	}
 	[return: MarshalAs(UnmanagedType.U1)]
 	public bool DisableEventCallback() {
-		if (assignedPlaybackEvent) {
+		if (eventCallbackAssigned) {
 			chronoReader.SetProgressCallback(null);
-			pbEventGChandle.Free();
-			assignedPlaybackEvent = false;
+			eventCallbackHandle.Free();
+			eventCallbackAssigned = false;
 			return true;
 		}
 		return false;
