@@ -11,8 +11,7 @@ namespace CHRONOPlayerDXSetup
 
         static int Main(string[] args)
         {
-            string dxpath = @"";
-            dxpath = Application.StartupPath;
+            string dxpath = Application.StartupPath;
             dxpath = Path.Combine(dxpath, @"dxsetup.exe");
 
             ProcessStartInfo psi = new ProcessStartInfo(dxpath);
@@ -37,7 +36,6 @@ namespace CHRONOPlayerDXSetup
             // WaitForExit, so it reflects the finished installer.
             if (p != null && p.ExitCode == 0)
             {
-                dxpath = @"";
                 dxpath = System.Environment.GetFolderPath(System.Environment.SpecialFolder.System);
 
                 dxpath = Path.Combine(dxpath, CHECK_FILE_NAME);
